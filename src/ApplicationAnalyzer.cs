@@ -73,7 +73,7 @@ namespace Torritix.TechHub.Plugins
 
             // Every source is wrapped in a common sample type so that grouping and field
             // extraction happen in one pass.
-            List<ISample> samples = new List<ISample>();
+            List<BaseSample> samples = new List<BaseSample>();
             samples.AddRange(dependencies.ProcessInfo.Select(s => new ProcessInfoSample(s.Data, s.Timestamp)));
             samples.AddRange(dependencies.ForegroundInfo.Select(s => new ForegroundInfoSample(s.Data)));
             samples.AddRange(dependencies.CrashEvents.Select(s => new CrashSample(s.Data)));
@@ -83,7 +83,7 @@ namespace Torritix.TechHub.Plugins
 
             // Invalid samples are dropped before grouping, because a missing name, version or path
             // would otherwise create meaningless or mixed-up groups.
-            foreach ((string appId, ISample baseSample) in samples.Where(s => s.IsValid).Select(s => (s.Key, s)))
+            foreach ((string appId, BaseSample baseSample) in samples.Where(s => s.IsValid).Select(s => (s.Key, s)))
             {
                 // The first sample of an application creates its accumulator; later samples with
                 // the same key reuse it.
@@ -298,7 +298,7 @@ namespace Torritix.TechHub.Plugins
         /// <summary>
         /// Represents a single piece of data to be analyzed
         /// </summary>
-        private abstract class ISample
+        private abstract class BaseSample
         {
             /// <summary>
             /// Gets if the sample is valid
@@ -360,7 +360,7 @@ namespace Torritix.TechHub.Plugins
         /// <summary>
         /// Data associated with a single process information sample
         /// </summary>
-        private class ProcessInfoSample : ISample
+        private class ProcessInfoSample : BaseSample
         {
             private ProcessInformation _sample;
             private DateTimeOffset _timestamp;
@@ -407,7 +407,7 @@ namespace Torritix.TechHub.Plugins
         /// <summary>
         /// Data associated with a single foreground application info
         /// </summary>
-        private class ForegroundInfoSample : ISample
+        private class ForegroundInfoSample : BaseSample
         {
             private ForegroundApplicationInfo _sample;
             protected override string Name => _sample.ProductName;
@@ -430,7 +430,7 @@ namespace Torritix.TechHub.Plugins
         /// <summary>
         /// Data associated with a crash event
         /// </summary>
-        private class CrashSample : ISample
+        private class CrashSample : BaseSample
         {
             private ApplicationCrashEvent _sample;
             protected override string Name => _sample.FaultingProcessProductName;
@@ -455,7 +455,7 @@ namespace Torritix.TechHub.Plugins
         /// <summary>
         /// Data associated with a freeze event 
         /// </summary>
-        private class FreezeSample : ISample
+        private class FreezeSample : BaseSample
         {
             private ApplicationHangEvent _sample;
             protected override string Name => _sample.FaultingProcessProductName;
