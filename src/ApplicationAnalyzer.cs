@@ -44,8 +44,8 @@ namespace Torritix.TechHub.Plugins
         /// <summary>
         /// Constructor for the Analyzer
         /// </summary>
-        /// <param name="a">Agent reference</param>
-        public ApplicationAnalyzer(IAgent a) : base(LogId) { }
+        /// <param name="agent">Agent reference</param>
+        public ApplicationAnalyzer(IAgent agent) : base(LogId) { }
 
         #endregion
 
@@ -316,7 +316,7 @@ namespace Torritix.TechHub.Plugins
                     // four sources that share both fall into the same application group, whatever
                     // name they report. The hash yields a fixed-length uppercase hex string.
                     byte[] data = Encoding.UTF8.GetBytes($"{ImagePath}@{Version}");
-                    return Convert.ToHexString(_md5Cipher.ComputeHash(data));
+                    return Convert.ToHexString(_md5Hasher.ComputeHash(data));
                 }
             }
 
@@ -395,9 +395,9 @@ namespace Torritix.TechHub.Plugins
                 // running-time calculation.
                 if (_sample.ProcessId != null && _sample.ElapsedTimeInSeconds != null)
                 {
-                    uint index = _sample.ProcessId.Value;
-                    if (!app.Processes.TryGetValue(index, out var list))
-                        list = app.Processes[index] = new();
+                    uint processId = _sample.ProcessId.Value;
+                    if (!app.Processes.TryGetValue(processId, out var list))
+                        list = app.Processes[processId] = new();
 
                     list.Add((_timestamp, _sample.ElapsedTimeInSeconds.Value));
                 }
@@ -491,7 +491,7 @@ namespace Torritix.TechHub.Plugins
         /// <summary>
         /// Instance of a MD5 hasher
         /// </summary>
-        private static MD5 _md5Cipher = MD5.Create();
+        private static MD5 _md5Hasher = MD5.Create();
 
         #endregion
     }
