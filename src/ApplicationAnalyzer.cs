@@ -98,9 +98,9 @@ namespace Torritix.TechHub.Plugins
             // afterwards. A single requested application that has no valid samples yields an empty
             // list. Every result shares one creation timestamp.
             return intermediateResultsByAppId
-                .Select(pair => (new ItemId($"Application_{pair.Key}"), pair.Value))
-                .Where(x => itemId.IsAll || itemId == x.Item1)
-                .Select(x => new AnalysisDatatypeItem<ApplicationAnalysis>(x.Value.GenerateResult(), x.Item1, now))
+                .Select(pair => (ItemId: new ItemId($"Application_{pair.Key}"), pair.Value))
+                .Where(x => itemId.IsAll || itemId == x.ItemId)
+                .Select(x => new AnalysisDatatypeItem<ApplicationAnalysis>(x.Value.GenerateResult(), x.ItemId, now))
                 .ToList();
         }
 
@@ -131,7 +131,7 @@ namespace Torritix.TechHub.Plugins
 
 
                 // Figure out time when the application was running
-                List<(DateTimeOffset, DateTimeOffset)> activityTime = new();
+                List<(DateTimeOffset Start, DateTimeOffset End)> activityTime = new();
 
                 foreach ((uint _, List<(DateTimeOffset Timestamp, float ElapsedSeconds)> samples) in Processes)
                 {
@@ -169,7 +169,7 @@ namespace Torritix.TechHub.Plugins
                 }
 
                 // The merge loop below depends on this ascending order of start times.
-                activityTime.Sort((a, b) => DateTimeOffset.Compare(a.Item1, b.Item1));
+                activityTime.Sort((a, b) => DateTimeOffset.Compare(a.Start, b.Start));
 
                 int current = 0;
                 double total = 0;
@@ -188,18 +188,18 @@ namespace Torritix.TechHub.Plugins
                         var next = activityTime[current];
 
                         // The list is sorted by start, so the first interval starting after the
-                        // current period's end closes the period. The next.Item1 < period.Item1
+                        // current period's end closes the period. The next.Start < period.Start
                         // test cannot be true after that sort.
-                        if (next.Item1 < period.Item1 || next.Item1 > period.Item2)
+                        if (next.Start < period.Start || next.Start > period.End)
                             break;
 
                         current++;
 
-                        if (next.Item2 > period.Item2)
-                            period.Item2 = next.Item2;
+                        if (next.End > period.End)
+                            period.End = next.End;
                     }
 
-                    total += (period.Item2 - period.Item1).TotalSeconds;
+                    total += (period.End - period.Start).TotalSeconds;
                 }
 
 
@@ -287,7 +287,7 @@ namespace Torritix.TechHub.Plugins
             /// <summary>
             /// Collection of processes that belong to this application
             /// </summary>
-            public Dictionary<uint, List<(DateTimeOffset /* Timestamp */, float /* ElapsedTimeInSeconds */)>> Processes = new();
+            public Dictionary<uint, List<(DateTimeOffset Timestamp, float ElapsedSeconds)>> Processes = new();
             #endregion
         }
 
