@@ -115,19 +115,18 @@ namespace Torritix.TechHub.Plugins
             /// <returns>Application analysis</returns>
             public ApplicationAnalysis GenerateResult()
             {
-                var cr = Result;
                 // CPU time is summed over all of the application's samples and divided by the
                 // summed sampling intervals, then capped at 100%. For example, 12 s of CPU over 10
                 // s of sampling gives 1.2, which is reported as 100. With no positive sample time
                 // the value is null.
-                cr.CpuUtilizationPercentage = TotalSampleTime <= 0 ? null : (float?)(Math.Min(1f, TotalCpuTime / TotalSampleTime) * 100f);
-                cr.AveragePagedMemoryInBytes = MemoryPagedInBytes.Average;
-                cr.AverageWorkingSetMemoryInBytes = MemoryWorkingSetInBytes.Average;
-                cr.AverageNonPagedMemoryInBytes = MemoryNonPagedInBytes.Average;
+                Result.CpuUtilizationPercentage = TotalSampleTime <= 0 ? null : Math.Min(1f, TotalCpuTime / TotalSampleTime) * 100f;
+                Result.AveragePagedMemoryInBytes = MemoryPagedInBytes.Average;
+                Result.AverageWorkingSetMemoryInBytes = MemoryWorkingSetInBytes.Average;
+                Result.AverageNonPagedMemoryInBytes = MemoryNonPagedInBytes.Average;
                 // With no samples the sums are null; they are reported as 0 so these fields are
                 // always set.
-                cr.DiskIOBytes = DiskIO.Sum ?? 0;
-                cr.NetworkIOBytes = NetworkingIO.Sum ?? 0;
+                Result.DiskIOBytes = DiskIO.Sum ?? 0;
+                Result.NetworkIOBytes = NetworkingIO.Sum ?? 0;
 
 
                 // Figure out time when the application was running
@@ -203,9 +202,9 @@ namespace Torritix.TechHub.Plugins
                 }
 
 
-                cr.RunningTimeInSeconds = (float)total;
+                Result.RunningTimeInSeconds = (float)total;
 
-                return cr;
+                return Result;
             }
 
             /// <summary>
@@ -233,12 +232,12 @@ namespace Torritix.TechHub.Plugins
                 /// <summary>
                 /// Gets the average of all numbers provided so far
                 /// </summary>
-                public ulong? Average => count == 0 ? null : (ulong?)(sum / count);
+                public ulong? Average => count == 0 ? null : sum / count;
 
                 /// <summary>
                 /// Gets the sum of all numbers provided so far
                 /// </summary>
-                public ulong? Sum => count == 0 ? null : (ulong?)sum;
+                public ulong? Sum => count == 0 ? null : sum;
 
                 #endregion
             }
@@ -423,7 +422,7 @@ namespace Torritix.TechHub.Plugins
             {
                 // Only positive focus durations add to foreground time.
                 if (_sample.TotalOnFocusDurationInSeconds is float seconds and > 0)
-                    app.Result.ForegroundTimeInSeconds += _sample.TotalOnFocusDurationInSeconds;
+                    app.Result.ForegroundTimeInSeconds += seconds;
             }
         }
 
